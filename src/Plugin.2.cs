@@ -229,7 +229,8 @@ namespace JajamaruBand
         {
             var keyboard = UnityEngine.InputSystem.Keyboard.current;
             var testPlayer = performers.Values.FirstOrDefault(IsLocal);
-            if (testPlayer != null && !testPlayer.playerController.isTypingChat && !testPlayer.playerController.inTerminalMenu && Cursor.lockState == CursorLockMode.Locked)
+            bool input = testPlayer != null && !testPlayer.playerController.isTypingChat && !testPlayer.playerController.inTerminalMenu && Cursor.lockState == CursorLockMode.Locked;
+            if (input)
             {
                 if (keyboard?.f10Key.wasPressedThisFrame == true) CycleTestRole();
                 if (keyboard != null && (keyboard.leftAltKey.isPressed || keyboard.rightAltKey.isPressed)
@@ -238,7 +239,7 @@ namespace JajamaruBand
             }
             if (testPlayer != null && ModelReplacementAPI.GetPlayerModelReplacement(testPlayer.playerController, out var testReplacement) && testReplacement is JajamaruBody body)
                 body.TestYaw = testYaw;
-            if (preview != null && UnityEngine.InputSystem.Keyboard.current?.f9Key.wasPressedThisFrame == true)
+            if (preview != null && (input || testPlayer == null) && UnityEngine.InputSystem.Keyboard.current?.f9Key.wasPressedThisFrame == true)
             {
                 if (performers.Values.Any(IsLocal))
                 {
