@@ -12,7 +12,7 @@ using EmotesAPI;
 using GameNetcodeStuff;
 using UnityEngine;
 
-public enum DMCAType { Normal, Replace, Mute }
+public enum DMCAType { Normal, Mute }
 
 public static class Settings
 {

@@ -223,7 +223,7 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, frequency = frequency };
     }
-    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum AudioRolloffMode { Linear }
     public static class AudioSettings { public static double dspTime { get; internal set; } }
     public sealed class AudioSource : Behaviour
     {
@@ -405,7 +405,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { On }
 }
 
 namespace UnityEngine.InputSystem
@@ -430,7 +430,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
+    public enum VideoSource { Url }
     public enum VideoRenderMode { RenderTexture }
     public enum VideoAudioOutputMode { None }
     // Reads only the movie header: no frame is decoded.

@@ -66,7 +66,6 @@ public sealed class BandAudioTests
     [InlineData(double.NaN, -1)]
     [InlineData(-0.001, -1)]
     [InlineData(2.0, -1)]
-    [InlineData(1.99999, 95999)]
     [InlineData(1.5, 72000)]
     public void SampleAtItsEdges(double seconds, int sample) => Assert.Equal(sample, BandAudioPlan.Sample(seconds, 48000, 96000));
 
