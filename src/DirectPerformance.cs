@@ -1,0 +1,18 @@
+using UnityEngine;
+namespace JajamaruBand;
+
+public static class DirectPerformance{
+ public static void PlaceAtPlayer(GameObject model,Transform player)=>model.transform.SetPositionAndRotation(player.position,player.rotation);
+ public static void Prepare(GameObject model){
+  // Animators and legacy Animations are turned off so they can't overwrite the pose set by Sample.
+  foreach(var animator in model.GetComponentsInChildren<Animator>(true))animator.enabled=false;
+  foreach(var animation in model.GetComponentsInChildren<Animation>(true))animation.enabled=false;
+ }
+ public static void Sample(GameObject model,AnimationClip clip,float time){
+  // SampleAnimation can move the root, so the root's local transform is saved and restored. Only
+  // the children take the sampled pose.
+  var rt=model.transform;var _pos=rt.localPosition;var _rot=rt.localRotation;var _scale=rt.localScale;
+  clip.SampleAnimation(model,Mathf.Repeat(time,clip.length));
+  rt.localPosition=_pos;rt.localRotation=_rot;rt.localScale=_scale;
+ }
+}
