@@ -183,9 +183,8 @@ namespace JajamaruBand
             try
             {
                 // The emote API reports animations as the plugin Id, two underscores, then the
-                // internal name; this literal repeats Id, so changing Id or either internal name
-                // without it stops the costume from ever applying.
-                if ((animation == "dralevel.lethalcompany.jajamaruband__" + EmoteName || animation == "dralevel.lethalcompany.jajamaruband__" + BandName) && !player.isPlayerDead)
+                // internal name.
+                if ((animation == Id + "__" + EmoteName || animation == Id + "__" + BandName) && !player.isPlayerDead)
                 {
                     // The model worn before the first Jajamaru emote is recorded only once, so
                     // switching from the preview emote to the band emote cannot overwrite it with
@@ -200,7 +199,7 @@ namespace JajamaruBand
                     PrepareMaterials(player);
                     ModelReplacementAPI.SetPlayerModelReplacement(player, typeof(JajamaruBody));
                     ModelReplacementAPI.GetPlayerModelReplacement(player, out BodyReplacementBase replacement);
-                    if (animation == "dralevel.lethalcompany.jajamaruband__" + BandName)
+                    if (animation == Id + "__" + BandName)
                     {
                         // Entering the band resets the local test role and rotation, so F10 and
                         // Alt-drag choices never carry into a new performance.
