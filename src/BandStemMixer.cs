@@ -8,15 +8,15 @@ public sealed class BandStemMixer:System.IDisposable{
  /// All four stems must share rate and length, because one sample index drives them all. The array
  /// is copied so the caller can change its own array without affecting the mixer.
  /// </summary>
- public BandStemMixer(AudioClip[] clips){if(clips.Length!=4)throw new System.ArgumentException("Four role stems required");rate=clips[0].frequency;samples=clips[0].samples;foreach(var stem in clips)if(stem.frequency!=rate||stem.samples!=samples)throw new System.ArgumentException("Stem sample counts must match");_clips=(AudioClip[])clips.Clone();}
- AudioClip[] _clips;
+ public BandStemMixer(AudioClip[] clips){if(clips.Length!=4)throw new System.ArgumentException("Four role stems required");rate=clips[0].frequency;samples=clips[0].samples;foreach(var stem in clips)if(stem.frequency!=rate||stem.samples!=samples)throw new System.ArgumentException("Stem sample counts must match");stems=(AudioClip[])clips.Clone();}
+ AudioClip[] stems;
  void EnsureSources(){
   // Rebuilds if the root or any single source has been destroyed, for example by a scene change.
   bool ready=root!=null;foreach(var source in sources)ready&=source!=null;if(ready)return;
   Debug.Log("Jajamaru audio: creating four live sources (root missing="+(root==null)+").");
   // Kept across scene loads. Only Dispose destroys it.
   Stop();if(root!=null)Object.Destroy(root);root=new GameObject("Jajamaru synchronized stems");Object.DontDestroyOnLoad(root);
-  for(int i=0;i<4;i++){var source=root.AddComponent<AudioSource>();sources[i]=source;source.playOnAwake=false;source.clip=_clips[i];source.loop=false;source.volume=0;source.spatialBlend=1;source.dopplerLevel=0;source.minDistance=5;source.maxDistance=30;source.rolloffMode=AudioRolloffMode.Linear;source.priority=64;}
+  for(int i=0;i<4;i++){var source=root.AddComponent<AudioSource>();sources[i]=source;source.playOnAwake=false;source.clip=stems[i];source.loop=false;source.volume=0;source.spatialBlend=1;source.dopplerLevel=0;source.minDistance=5;source.maxDistance=30;source.rolloffMode=AudioRolloffMode.Linear;source.priority=64;}
  }
  public void Tick(int sync,float time,int mask,Vector3 position,float volume,float delta){
   if(disposed)return;int sample=BandAudioPlan.Sample(time,rate,samples);

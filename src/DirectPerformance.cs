@@ -11,8 +11,8 @@ public static class DirectPerformance{
  public static void Sample(GameObject model,AnimationClip clip,float time){
   // SampleAnimation can move the root, so the root's local transform is saved and restored. Only
   // the children take the sampled pose.
-  var rt=model.transform;var _pos=rt.localPosition;var _rot=rt.localRotation;var _scale=rt.localScale;
+  var root=model.transform;var position=root.localPosition;var rotation=root.localRotation;var scale=root.localScale;
   clip.SampleAnimation(model,Mathf.Repeat(time,clip.length));
-  rt.localPosition=_pos;rt.localRotation=_rot;rt.localScale=_scale;
+  root.localPosition=position;root.localRotation=rotation;root.localScale=scale;
  }
 }

@@ -33,7 +33,7 @@ namespace JajamaruBand
         {
             Enabled = false;
             // Keys are copied first because Remove changes the dictionary during the loop.
-            foreach (var pair in new List<int>(actors.Keys)) Remove(pair);
+            foreach (var role in new List<int>(actors.Keys)) Remove(role);
         }
 
         public void Tick(Transform leader, float songTime, IEnumerable<int> occupiedRoles, Vector3 scale)

@@ -19,7 +19,7 @@ namespace JajamaruBand
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Id = "dralevel.lethalcompany.jajamaruband";
-        private const string EmoteName = "rig_preview", BandName = "band_performance";
+        private const string RigPreviewName = "rig_preview", BandName = "band_performance";
         private static readonly string[] Roles = { "singer", "guitar", "bass", "drums" };
         internal static GameObject Character;
         private readonly Dictionary<PlayerControllerB, BoneMapper> performers = new();
@@ -117,9 +117,9 @@ namespace JajamaruBand
                     throw new InvalidDataException("Bundle lacks humanoid prefab, idle clip or test audio.");
 
                 ModelReplacementAPI.RegisterModelReplacementException(typeof(JajamaruBody));
-                var preparams = new CustomEmoteParams
+                var rigPreview = new CustomEmoteParams
                 {
-                    internalName = EmoteName,
+                    internalName = RigPreviewName,
                     displayName = "Jajamaru - Rig Preview",
                     primaryAnimationClips = new[] { idle },
                     primaryAudioClips = new[] { syncAudio },
@@ -127,7 +127,7 @@ namespace JajamaruBand
                     audioLoops = true, syncAnim = true, syncAudio = true, allowJoining = true,
                     stopWhenMove = true, thirdPerson = true
                 };
-                ImportEmote(preparams);
+                ImportEmote(rigPreview);
 
                 if (bundle.LoadAsset<AudioClip>("assets/jajamaru/source/band-song.ogg") == null)
                     throw new InvalidDataException("Band song missing");
@@ -184,7 +184,7 @@ namespace JajamaruBand
             {
                 // The emote API reports animations as the plugin Id, two underscores, then the
                 // internal name.
-                if ((animation == Id + "__" + EmoteName || animation == Id + "__" + BandName) && !player.isPlayerDead)
+                if ((animation == Id + "__" + RigPreviewName || animation == Id + "__" + BandName) && !player.isPlayerDead)
                 {
                     // The model worn before the first Jajamaru emote is recorded only once, so
                     // switching from the preview emote to the band emote cannot overwrite it with
