@@ -16,7 +16,7 @@ public sealed class BandStemMixer:System.IDisposable{
   Debug.Log("Jajamaru audio: creating four live sources (root missing="+(root==null)+").");
   // Kept across scene loads. Only Dispose destroys it.
   Stop();if(root!=null)Object.Destroy(root);root=new GameObject("Jajamaru synchronized stems");Object.DontDestroyOnLoad(root);
-  for(int i=0;i<4;i++){var source=root.AddComponent<AudioSource>();sources[i]=source;source.playOnAwake=false;source.clip=stems[i];source.loop=false;source.volume=0;source.spatialBlend=1;source.dopplerLevel=0;source.minDistance=5;source.maxDistance=30;source.rolloffMode=AudioRolloffMode.Linear;source.priority=64;}
+  for(int i=0;i<sources.Length;i++){var source=root.AddComponent<AudioSource>();sources[i]=source;source.playOnAwake=false;source.clip=stems[i];source.loop=false;source.volume=0;source.spatialBlend=1;source.dopplerLevel=0;source.minDistance=5;source.maxDistance=30;source.rolloffMode=AudioRolloffMode.Linear;source.priority=64;}
  }
  public void Tick(int sync,float time,int mask,Vector3 position,float volume,float delta){
   if(disposed)return;int sample=BandAudioPlan.Sample(time,rate,samples);
@@ -31,7 +31,7 @@ public sealed class BandStemMixer:System.IDisposable{
   if(clock>=nextCheck){if(System.Math.Abs(sources[0].timeSamples-sample)>rate*.075)foreach(var source in sources)source.timeSamples=sample;nextCheck=clock+.25;}
   // Volume moves at 6 units per second, so a full fade in or out takes about 1/6 s. A negative
   // delta is treated as 0.
-  for(int i=0;i<4;i++)sources[i].volume=Mathf.MoveTowards(sources[i].volume,(mask&(1<<i))!=0?Mathf.Clamp01(volume):0,Mathf.Max(0,delta)*6);
+  for(int i=0;i<sources.Length;i++)sources[i].volume=Mathf.MoveTowards(sources[i].volume,(mask&(1<<i))!=0?Mathf.Clamp01(volume):0,Mathf.Max(0,delta)*6);
  }
  /// <summary>
  /// Resetting the session to -1 forces the next Tick to schedule playback again.

@@ -106,7 +106,7 @@ namespace JajamaruBand
         {
             try
             {
-                string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Info.Location), "jajamaru_assets");
+                string path = Path.Combine(Path.GetDirectoryName(Info.Location), "jajamaru_assets");
                 bundle = AssetBundle.LoadFromFile(path);
                 if (bundle == null) throw new InvalidDataException($"Missing or invalid asset bundle: {path}");
                 Character = bundle.LoadAsset<GameObject>("assets/jajamaru/generated/jajamarucharacter.prefab");
@@ -150,7 +150,7 @@ namespace JajamaruBand
                 preview.Initialize(roleModels, directClips);
                 GameObject screen = bundle.LoadAsset<GameObject>("assets/jajamaru/generated/band-screen.prefab");
                 if (screen == null) throw new InvalidDataException("Screen prefab missing; install matching bundle.");
-                videoScreen = new(screen, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Info.Location), "band-video.mp4"));
+                videoScreen = new(screen, Path.Combine(Path.GetDirectoryName(Info.Location), "band-video.mp4"));
                 var band = new CustomEmoteParams
                 {
                     internalName = BandName,
@@ -209,7 +209,7 @@ namespace JajamaruBand
                         // uniqueSpot is the join order in the band emote, 0 to 3 matching Roles;
                         // any other value, such as a fifth joiner, gets the costume without a
                         // performance.
-                        if (mapper.uniqueSpot >= 0 && mapper.uniqueSpot < 4)
+                        if (mapper.uniqueSpot >= 0 && mapper.uniqueSpot < Roles.Length)
                             ((JajamaruBody)replacement).SetDirectPerformance(roleModels[mapper.uniqueSpot], directClips[mapper.uniqueSpot], mapper.currentClip.syncPos);
                         else ((JajamaruBody)replacement).SetPerformance(null, null);
                     }
@@ -238,7 +238,7 @@ namespace JajamaruBand
             }
             if (testPlayer != null && ModelReplacementAPI.GetPlayerModelReplacement(testPlayer.playerController, out var testReplacement) && testReplacement is JajamaruBody body)
                 body.TestYaw = testYaw;
-            if (preview != null && (input || testPlayer == null) && UnityEngine.InputSystem.Keyboard.current?.f9Key.wasPressedThisFrame == true)
+            if (preview != null && (input || testPlayer == null) && keyboard?.f9Key.wasPressedThisFrame == true)
             {
                 if (performers.Values.Any(IsLocal))
                 {
@@ -264,7 +264,7 @@ namespace JajamaruBand
         private void UpdateBandAudio()
         {
             if (stemMixer == null) return;
-            var roleMappers = performers.Values.Where(m => m != null && m.playerController != null && m.currentClip != null && m.uniqueSpot >= 0 && m.uniqueSpot < 4).ToArray();
+            var roleMappers = performers.Values.Where(m => m != null && m.playerController != null && m.currentClip != null && m.uniqueSpot >= 0 && m.uniqueSpot < Roles.Length).ToArray();
             if (roleMappers.Length == 0) { stemMixer.Stop(); videoScreen?.Stop(); return; }
 
             // The first tracked performer with a valid role drives timing and the audio position;
