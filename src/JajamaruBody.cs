@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 namespace JajamaruBand;
 
-public sealed class JajamaruBody(): BodyReplacementBase{
+public sealed class JajamaruBody: BodyReplacementBase{
  readonly List<FingerTip> tips=[];
  GameObject directModel;
  AnimationClip directClip;
@@ -15,7 +15,6 @@ public sealed class JajamaruBody(): BodyReplacementBase{
  public void SetDirectPerformance(GameObject prefab,AnimationClip clip,int sync){
   if(directModel!=null)Destroy(directModel);
   directModel=Instantiate(prefab,replacementModel.transform,false);
-  directModel.transform.localScale=Vector3.one;
   directClip=clip;directSync=sync;visibilityFrames=0;
   directScale=prefab.transform.localScale;
   directModel.transform.localScale=directScale;
@@ -34,7 +33,7 @@ public sealed class JajamaruBody(): BodyReplacementBase{
   foreach(var root in new[]{replacementModel,replacementModelShadow})if(root!=null)foreach(var renderer in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))if(renderer.name.StartsWith("PerformanceStick"))renderer.gameObject.SetActive(stick!=null&&performing);
   // Finger tips are collected once, from the model and its shadow. Bind rotations come from the
   // base character rig, not from the live animators.
-  if(tips.Count==0 & performing){
+  if(tips.Count==0 && performing){
    var rig=Plugin.Character.GetComponentInChildren<Animator>();
    foreach(var model in new[]{replacementModel,replacementModelShadow}){if(model==null)continue;var animator=model.GetComponentInChildren<Animator>();
     foreach(var side in new[]{"Left","Right"})foreach(var finger in new[]{"Index","Middle","Ring","Little"}){
